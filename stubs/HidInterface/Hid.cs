@@ -31,10 +31,10 @@ namespace HidInterface
 
         #region libc
 
-        [DllImport("libc", SetLastError = true)]
+        [DllImport("libc")]
         private static extern int access(String path, int mode);
 
-        [DllImport("libc", SetLastError = true)]
+        [DllImport("libc")]
         private static extern int tcflush(int fd, int queueSelector);
 
         #endregion libc
