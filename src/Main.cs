@@ -598,7 +598,15 @@ namespace MelmeTia
             StreamReader streamReader = new StreamReader(cryptoStream);
 
             // split the file into the Intel Hex32 lines at each CR
-            strAry = streamReader.ReadToEnd().Split(new Char[] { (char)0x0d });
+            try
+            {
+                strAry = streamReader.ReadToEnd().Split(new Char[] { (char)0x0d });
+            }
+            catch
+            {
+                fileStream.Close();
+                throw;
+            }
 
             // close streams
             cryptoStream.Close();
@@ -615,7 +623,7 @@ namespace MelmeTia
             // move only .oled records to a compact array
             recordAry = new String[numRecords];
             numRecords = 0;
-            for (int i = 0; i < recordAry.Length; i++)
+            for (int i = 0; i < strAry.Length; i++)
             {
                 if ((strAry[i].Length > 0) && (strAry[i].Substring(0, 1) == ":"))
                 {
@@ -657,7 +665,7 @@ namespace MelmeTia
             // move only .i32 records to a compact array
             recordAry = new String[numRecords];
             numRecords = 0;
-            for (int i = 0; i < recordAry.Length; i++)
+            for (int i = 0; i < strAry.Length; i++)
             {
                 if ((strAry[i].Length > 0) && (strAry[i].Substring(0, 1) == ":"))
                 {
@@ -776,7 +784,8 @@ namespace MelmeTia
                     add++;
                 }
                 GetAddressBytes(progAdd, ref addH, ref addM, ref addL);
-                WriteCommandPacket(CMD_PROGRAM_MEM_BLOCK, addH, addM, addL, dataBuf);
+                if (!WriteCommandPacket(CMD_PROGRAM_MEM_BLOCK, addH, addM, addL, dataBuf))
+                    throw new IOException("Program memory block not acknowledged");
                 progAdd += BUFFER_SIZE;
             }
 
@@ -790,7 +799,8 @@ namespace MelmeTia
                     add++;
                 }
                 GetAddressBytes(progAdd, ref addH, ref addM, ref addL);
-                WriteCommandPacket(CMD_PROGRAM_MEM_BLOCK, addH, addM, addL, dataBuf);
+                if (!WriteCommandPacket(CMD_PROGRAM_MEM_BLOCK, addH, addM, addL, dataBuf))
+                    throw new IOException("Program memory block not acknowledged");
             }
 
             #endregion Transfer Buffer To Eldaro 717 Program Memory
@@ -883,7 +893,8 @@ namespace MelmeTia
             data6[4] = m;
             data6[5] = l;
             GetAddressBytes(add, ref l, ref m, ref a);
-            WriteCommandPacket(CMD_WRITE_EEPROM_PAGE, l, m, a, data6);
+            if (!WriteCommandPacket(CMD_WRITE_EEPROM_PAGE, l, m, a, data6))
+                throw new IOException("Voice memory map entry not acknowledged");
         }
 
         /// <summary>
@@ -897,12 +908,12 @@ namespace MelmeTia
             BinaryReader reader;
             try
             {
-                reader = new BinaryReader(File.Open(file, FileMode.Open));
+                reader = new BinaryReader(File.Open(file, FileMode.Open, FileAccess.Read));
             }
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
-                return 0;
+                throw;
             }
 
             long length = reader.BaseStream.Length;
@@ -910,26 +921,33 @@ namespace MelmeTia
             byte[] data32 = new byte[32];
             byte a = 0, m = 0, l = 0;
 
-            for (int i = 0; i < numBlocks; i++)
+            try
             {
-                for (int j = 0; j < 32; j++)
-                    data32[j] = reader.ReadByte();
+                for (int i = 0; i < numBlocks; i++)
+                {
+                    for (int j = 0; j < 32; j++)
+                        data32[j] = reader.ReadByte();
+                    GetAddressBytes(add, ref l, ref m, ref a);
+                    if (!WriteCommandPacket(CMD_WRITE_EEPROM_PAGE, l, m, a, data32))
+                        throw new IOException("Voice memory page not acknowledged");
+                    add += 32;
+                    Application.DoEvents();
+                }
+
+                long remainder = reader.BaseStream.Length % 32;
+                byte[] dataLast = new byte[remainder];
+                for (int i = 0; i < remainder; i++)
+                    dataLast[i] = reader.ReadByte();
                 GetAddressBytes(add, ref l, ref m, ref a);
-                WriteCommandPacket(CMD_WRITE_EEPROM_PAGE, l, m, a, data32);
-                add += 32;
-                Application.DoEvents();
+                if (!WriteCommandPacket(CMD_WRITE_EEPROM_PAGE, l, m, a, dataLast))
+                    throw new IOException("Voice memory page not acknowledged");
+            }
+            finally
+            {
+                // Cleanup, relinquish all resources
+                reader.Close();
             }
 
-            long remainder = reader.BaseStream.Length % 32;
-            byte[] dataLast = new byte[remainder];
-            for (int i = 0; i < remainder; i++)
-                dataLast[i] = reader.ReadByte();
-            GetAddressBytes(add, ref l, ref m, ref a);
-            WriteCommandPacket(CMD_WRITE_EEPROM_PAGE, l, m, a, dataLast);
-
-            // Cleanup, relinquish all resources
-            reader.Close();
-            
             return length;
         }
 
@@ -1077,7 +1095,19 @@ namespace MelmeTia
                 }
 
                 tbStatus.AppendText("    writing firmware . . . ");
-                WriteImage();
+                try
+                {
+                    WriteImage();
+                }
+                catch
+                {
+                    tbStatus.AppendText("failed!\r\n");
+                    tbStatus.AppendText("Programming firmware failed!\r\n");
+                    WriteMode(RUN_MODE);
+                    CloseDevice();
+                    btnDownload.Enabled = true;
+                    return;
+                }
                 tbStatus.AppendText("completed\r\n");
             }
 

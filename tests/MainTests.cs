@@ -104,6 +104,23 @@ namespace MelmeTia.Tests
             return line.Append(((-sum) & 0xFF).ToString("X2")).ToString();
         }
 
+        /// <summary>
+        /// Joins the lines by CR and DES encrypts them as an .oled file
+        /// </summary>
+        private String Oled(params String[] lines)
+        {
+            String oled = Path.Combine(work, "board.oled");
+            DESCryptoServiceProvider des = new DESCryptoServiceProvider();
+            des.Key = Encoding.ASCII.GetBytes("ABCDEFGH");
+            des.IV = Encoding.ASCII.GetBytes("IJKLMNOP");
+            using (CryptoStream crypto = new CryptoStream(File.Create(oled), des.CreateEncryptor(), CryptoStreamMode.Write))
+            {
+                byte[] text = Encoding.ASCII.GetBytes(String.Join("\r", lines));
+                crypto.Write(text, 0, text.Length);
+            }
+            return oled;
+        }
+
         private static byte[] Bytes(int first, int count)
         {
             byte[] data = new byte[count];
@@ -146,22 +163,14 @@ namespace MelmeTia.Tests
         [Fact]
         public void FirmwareDownloadWritesProgramMemoryFromStartAddress()
         {
-            // records below and from 0x1400 on, joined by CR and DES encrypted as an .oled file
-            String[] records = {
+            // records below and from 0x1400 on, a blank line among them
+            String oled = Oled(
                 Record(0x0100, 0, Bytes(0xA0, 4)),
                 Record(0x1400, 0, Bytes(0, 16)),
+                "",
                 Record(0x1410, 0, Bytes(16, 16)),
                 Record(0x1420, 0, Bytes(32, 5)),
-                Record(0, 1, new byte[0]) };
-            String oled = Path.Combine(work, "board.oled");
-            DESCryptoServiceProvider des = new DESCryptoServiceProvider();
-            des.Key = Encoding.ASCII.GetBytes("ABCDEFGH");
-            des.IV = Encoding.ASCII.GetBytes("IJKLMNOP");
-            using (CryptoStream crypto = new CryptoStream(File.Create(oled), des.CreateEncryptor(), CryptoStreamMode.Write))
-            {
-                byte[] text = Encoding.ASCII.GetBytes(String.Join("\r", records));
-                crypto.Write(text, 0, text.Length);
-            }
+                Record(0, 1, new byte[0]));
 
             StartBoard();
             Click("timer1_Tick");
@@ -175,6 +184,34 @@ namespace MelmeTia.Tests
             Assert.Equal(Bytes(0, 37), new ArraySegment<byte>(program, 0x1400, 37));
             Assert.All(new ArraySegment<byte>(program, 0x1425, program.Length - 0x1425), b => Assert.Equal(0xFF, b));
             Assert.Equal(0xFF, program[0x0100]);
+        }
+
+        [Fact]
+        public void FirmwareDownloadFailsOnUnencryptedFileOrUnacknowledgedBlock()
+        {
+            // a plain text file: the board is set back to run mode and released
+            String plain = Path.Combine(work, "plain.oled");
+            File.WriteAllText(plain, Record(0x1400, 0, Bytes(0, 16)) + "\r");
+            StartBoard();
+            Click("timer1_Tick");
+            SetField("firmwareFile", plain);
+            Field<CheckBox>("cbFirmware").Checked = true;
+            Click("btnDownload_Click");
+            Assert.Contains("writing firmware . . . failed!", Status);
+            Assert.True(File.Exists(Path.Combine(work, "program.bin")));
+            Assert.True(Field<Microsoft.Win32.SafeHandles.SafeFileHandle>("hidHandle").IsClosed);
+            Assert.True(Field<Button>("btnDownload").Enabled);
+
+            // a device that takes packets but never acknowledges them
+            StopBoard();
+            File.Delete(Path.Combine(devices, "hid#vid_1240&pid_fa7a#board"));
+            File.WriteAllText(Path.Combine(devices, "hid#vid_1240&pid_fa7a#deaf"), "");
+            Click("timer1_Tick");
+            SetField("firmwareFile", Oled(Record(0x1400, 0, Bytes(0, 16))));
+            Click("btnClear_Click");
+            Click("btnDownload_Click");
+            Assert.Contains("writing firmware . . . failed!", Status);
+            Assert.DoesNotContain("Programming completed", Status);
         }
 
         [Fact]
