@@ -825,14 +825,14 @@ namespace MelmeTia
         /// </summary>
         private void EraseVoiceBank()
         {
-            byte a = 0, m = 0, l = 0;
+            byte addH = 0, addM = 0, addL = 0;
             uint add = memOffset;
 
             WriteCommandPacket(CMD_EEPROM_CLEAR_PROTECTION, 0, 0, 0, null);
             for (int i = 0; i < 16; i++)
             {
-                GetAddressBytes(add, ref a, ref m, ref l);
-                WriteCommandPacket( CMD_ERASE_EEPROM_BLOCK, a, m, l, null);
+                GetAddressBytes(add, ref addH, ref addM, ref addL);
+                WriteCommandPacket( CMD_ERASE_EEPROM_BLOCK, addH, addM, addL, null);
                 add += IMAGE_SIZE;
             }
         }
@@ -879,21 +879,21 @@ namespace MelmeTia
         /// <param name="endAdd">Ending address of a sound's position in memory</param>
         private void WriteVoiceMapEntry(int index, UInt32 startAdd, UInt32 endAdd)
         {
-            byte a = 0, m = 0, l = 0;
+            byte addH = 0, addM = 0, addL = 0;
             uint add = (uint)((index * 6) + (memOffset));
             byte[] data6 = new byte[6];
 
             FillArray(0xFF, data6);
-            GetAddressBytes(startAdd, ref l, ref m, ref a);
-            data6[0] = a;
-            data6[1] = m;
-            data6[2] = l;
-            GetAddressBytes(endAdd, ref l, ref m, ref a);
-            data6[3] = a;
-            data6[4] = m;
-            data6[5] = l;
-            GetAddressBytes(add, ref l, ref m, ref a);
-            if (!WriteCommandPacket(CMD_WRITE_EEPROM_PAGE, l, m, a, data6))
+            GetAddressBytes(startAdd, ref addH, ref addM, ref addL);
+            data6[0] = addL;
+            data6[1] = addM;
+            data6[2] = addH;
+            GetAddressBytes(endAdd, ref addH, ref addM, ref addL);
+            data6[3] = addL;
+            data6[4] = addM;
+            data6[5] = addH;
+            GetAddressBytes(add, ref addH, ref addM, ref addL);
+            if (!WriteCommandPacket(CMD_WRITE_EEPROM_PAGE, addH, addM, addL, data6))
                 throw new IOException("Voice memory map entry not acknowledged");
         }
 
@@ -919,7 +919,7 @@ namespace MelmeTia
             long length = reader.BaseStream.Length;
             long numBlocks = length / 32;
             byte[] data32 = new byte[32];
-            byte a = 0, m = 0, l = 0;
+            byte addH = 0, addM = 0, addL = 0;
 
             try
             {
@@ -927,8 +927,8 @@ namespace MelmeTia
                 {
                     for (int j = 0; j < 32; j++)
                         data32[j] = reader.ReadByte();
-                    GetAddressBytes(add, ref l, ref m, ref a);
-                    if (!WriteCommandPacket(CMD_WRITE_EEPROM_PAGE, l, m, a, data32))
+                    GetAddressBytes(add, ref addH, ref addM, ref addL);
+                    if (!WriteCommandPacket(CMD_WRITE_EEPROM_PAGE, addH, addM, addL, data32))
                         throw new IOException("Voice memory page not acknowledged");
                     add += 32;
                     Application.DoEvents();
@@ -938,8 +938,8 @@ namespace MelmeTia
                 byte[] dataLast = new byte[remainder];
                 for (int i = 0; i < remainder; i++)
                     dataLast[i] = reader.ReadByte();
-                GetAddressBytes(add, ref l, ref m, ref a);
-                if (!WriteCommandPacket(CMD_WRITE_EEPROM_PAGE, l, m, a, dataLast))
+                GetAddressBytes(add, ref addH, ref addM, ref addL);
+                if (!WriteCommandPacket(CMD_WRITE_EEPROM_PAGE, addH, addM, addL, dataLast))
                     throw new IOException("Voice memory page not acknowledged");
             }
             finally
