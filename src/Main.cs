@@ -769,7 +769,7 @@ namespace MelmeTia
             // calculate number of 32-byte buffers and prepare for leftover bytes after buffers
             uint numBuffers = (imgPos - PRG_START_ADD) / BUFFER_SIZE;
             int numLastBytes = (int)(imgPos - PRG_START_ADD) % BUFFER_SIZE;
-            byte[] dataBuf = new byte[32];
+            byte[] dataBuf = new byte[BUFFER_SIZE];
 
             // send all full 32 byte data buffers
             uint add = PRG_START_ADD;
@@ -778,7 +778,7 @@ namespace MelmeTia
             for( int i = 0; i < numBuffers; i++)
             {
                 FillArray(0xFF, dataBuf);
-                for (int j = 0; j < 32; j++)
+                for (int j = 0; j < BUFFER_SIZE; j++)
                 {
                     dataBuf[j] = imgBuf[add];
                     add++;
@@ -859,11 +859,11 @@ namespace MelmeTia
             byte[] data2 = new byte[BUFFER_SIZE];
 
             WriteCommandPacket(CMD_READ_EEPROM_PAGE, 0, 0, 0, data1);
-            for (int i = 0; i < 0x20; i++)
+            for (int i = 0; i < BUFFER_SIZE; i++)
                 data1[i] = packet[i + 6];
             data1[31] = count;
             WriteCommandPacket(CMD_READ_EEPROM_PAGE, 0, 0, 32, data2);
-            for (int i = 0; i < 0x20; i++)
+            for (int i = 0; i < BUFFER_SIZE; i++)
                 data2[i] = packet[i + 6];
             WriteCommandPacket(CMD_EEPROM_CLEAR_PROTECTION, 0, 0, 0, null);
             WriteCommandPacket(CMD_ERASE_EEPROM_BLOCK, 0, 0, 0, null);
@@ -917,24 +917,24 @@ namespace MelmeTia
             }
 
             long length = reader.BaseStream.Length;
-            long numBlocks = length / 32;
-            byte[] data32 = new byte[32];
+            long numBlocks = length / BUFFER_SIZE;
+            byte[] data32 = new byte[BUFFER_SIZE];
             byte addH = 0, addM = 0, addL = 0;
 
             try
             {
                 for (int i = 0; i < numBlocks; i++)
                 {
-                    for (int j = 0; j < 32; j++)
+                    for (int j = 0; j < BUFFER_SIZE; j++)
                         data32[j] = reader.ReadByte();
                     GetAddressBytes(add, ref addH, ref addM, ref addL);
                     if (!WriteCommandPacket(CMD_WRITE_EEPROM_PAGE, addH, addM, addL, data32))
                         throw new IOException("Voice memory page not acknowledged");
-                    add += 32;
+                    add += BUFFER_SIZE;
                     Application.DoEvents();
                 }
 
-                long remainder = reader.BaseStream.Length % 32;
+                long remainder = reader.BaseStream.Length % BUFFER_SIZE;
                 byte[] dataLast = new byte[remainder];
                 for (int i = 0; i < remainder; i++)
                     dataLast[i] = reader.ReadByte();
@@ -1199,7 +1199,7 @@ namespace MelmeTia
             // calculate elapsed time
             end = System.DateTime.Now;
             TimeSpan elapsedTime = end.Subtract(start);
-            Int64 seconds = elapsedTime.Ticks / 10000000;
+            Int64 seconds = elapsedTime.Ticks / TimeSpan.TicksPerSecond;
             tbStatus.AppendText("Programming completed in " + seconds + " seconds\n");
         }
 
