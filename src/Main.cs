@@ -955,23 +955,23 @@ namespace MelmeTia
         {
             int index;
             String phraseFile = "";
-            XmlTextReader vfoFile = new XmlTextReader(file);
-            vfoFile.XmlResolver = null;
+            XmlTextReader voiceConfigReader = new XmlTextReader(file);
+            voiceConfigReader.XmlResolver = null;
 
             voiceFileList = new List<String>();
-            while (vfoFile.Read())
+            while (voiceConfigReader.Read())
             {
-                if ((vfoFile.NodeType == XmlNodeType.Element) && (vfoFile.Name == "phrase"))
+                if ((voiceConfigReader.NodeType == XmlNodeType.Element) && (voiceConfigReader.Name == "phrase"))
                 {
-                    vfoFile.ReadToFollowing("index");
-                    index = vfoFile.ReadElementContentAsInt();
-                    vfoFile.ReadToFollowing("file");
-                    phraseFile = vfoFile.ReadString();
+                    voiceConfigReader.ReadToFollowing("index");
+                    index = voiceConfigReader.ReadElementContentAsInt();
+                    voiceConfigReader.ReadToFollowing("file");
+                    phraseFile = voiceConfigReader.ReadString();
                     voiceFileList.Insert(index, phraseFile);
                 }
             }
 
-            vfoFile.Close();
+            voiceConfigReader.Close();
         }
         #endregion Voice
 
@@ -1135,7 +1135,7 @@ namespace MelmeTia
                 // +1024 byte offset is so reserved area will not get corrupted
                 memAdd = memOffset + 0x400;
 
-                // parse voice .vfo and download to selected voice bank
+                // parse voice .xml and download to selected voice bank
                 for (int i = 0; i < voiceFileList.Count; i++)
                 {
                     if (cancelDownloadFlag)
