@@ -589,8 +589,8 @@ namespace MelmeTia
 
             // prepare decryption engine
             DESCryptoServiceProvider des = new DESCryptoServiceProvider();
-            des.Key = (Encoding.ASCII.GetBytes("ABCDEFGH"));
-            des.IV = (Encoding.ASCII.GetBytes("IJKLMNOP"));
+            des.Key = Encoding.ASCII.GetBytes("ABCDEFGH");
+            des.IV = Encoding.ASCII.GetBytes("IJKLMNOP");
 
             // open streams to process text file
             FileStream fileStream = new FileStream(file, FileMode.Open, FileAccess.Read);
@@ -682,7 +682,7 @@ namespace MelmeTia
         /// </summary>
         /// <param name="recordStr">text line taken from the hex32 record set</param>
         /// <returns>hex32 record parsed into separate fields</returns>
-        private Main.IntelHex32 ParseRecord(String recordStr)
+        private IntelHex32 ParseRecord(String recordStr)
         {
             IntelHex32 record = new IntelHex32();
 
@@ -810,9 +810,7 @@ namespace MelmeTia
 
         private void WriteMode(byte mode)
         {
-            byte[] dataBuf = new byte[1];
-            dataBuf[0] = mode;
-            WriteCommandPacket(CMD_SET_MODE, 0, 0, 0, dataBuf);
+            WriteCommandPacket(CMD_SET_MODE, 0, 0, 0, new byte[] { mode });
         }
         
 
@@ -1050,7 +1048,6 @@ namespace MelmeTia
 
         private void btnDownload_Click(object sender, EventArgs e)
         {
-            DateTime end;
             DateTime start = System.DateTime.Now;
             
             tbStatus.AppendText("Programming board . . .\r\n");
@@ -1197,8 +1194,7 @@ namespace MelmeTia
             btnDownload.Enabled = true;
 
             // calculate elapsed time
-            end = System.DateTime.Now;
-            TimeSpan elapsedTime = end.Subtract(start);
+            TimeSpan elapsedTime = System.DateTime.Now.Subtract(start);
             Int64 seconds = elapsedTime.Ticks / TimeSpan.TicksPerSecond;
             tbStatus.AppendText("Programming completed in " + seconds + " seconds\n");
         }
